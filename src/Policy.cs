@@ -4,8 +4,8 @@ using System.Text.RegularExpressions;
 
 internal static class Policy
 {
-    public const string Package = "com.quioscoweb.app";
-    public const string Component = "com.quioscoweb.app/.AdminReceiver";
+    public const string Package = "com.callelix.app";
+    public const string Component = "com.callelix.app/.AdminReceiver";
     public static string Device(string output)
     {
         var devices = new List<string[]>();
@@ -33,14 +33,14 @@ internal static class Policy
     {
         // The receiver may appear in short or fully qualified form, within 500 characters after
         // "Device Owner".
-        return Regex.IsMatch(output, "Device Owner[\\s\\S]{0,500}?admin=ComponentInfo\\{com\\.quioscoweb\\.app/(?:\\.|com\\.quioscoweb\\.app\\.)AdminReceiver\\}");
+        return Regex.IsMatch(output, "Device Owner[\\s\\S]{0,500}?admin=ComponentInfo\\{com\\.callelix\\.app/(?:\\.|com\\.callelix\\.app\\.)AdminReceiver\\}");
     }
 
     public static bool SetupSucceeded(int code, string output)
     {
         // Exit code zero is not enough; the exact success line must appear and no exception or
         // error text.
-        return code == 0 && Regex.IsMatch(output, @"(?m)^Success: Device owner set to package com\.quioscoweb\.app/(?:\.|com\.quioscoweb\.app\.)AdminReceiver\s*$")
+        return code == 0 && Regex.IsMatch(output, @"(?m)^Success: Device owner set to package com\.callelix\.app/(?:\.|com\.callelix\.app\.)AdminReceiver\s*$")
             && !output.Contains("Exception") && !output.Contains("Error:");
     }
 
