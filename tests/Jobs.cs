@@ -16,7 +16,7 @@ internal static class Jobs
 {
     const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
     static Assistant window;
-    static string zip, device;
+    static string zip, device, data;
     static DialogResult answer;
     static int passed, failed;
 
@@ -24,6 +24,7 @@ internal static class Jobs
     static string T(string key) { return Localizer.Translate(key); }
     static T Field<T>(string name) { return (T)typeof(Assistant).GetField(name, Hidden).GetValue(window); }
     static string Status { get { return Field<Label>("status").Text; } }
+    static bool Owned { get { return File.ReadAllText(device).Contains("owner=com.callelix.app/.AdminReceiver"); } }
     static string Extract(string file) { try { return (string)typeof(Assistant).GetMethod("Extract", Hidden).Invoke(null, new object[] { file }); } catch (TargetInvocationException e) { throw e.InnerException; } }
     static string Failure(Action action) { try { action(); } catch (Exception e) { return e.Message; } return "no failure"; }
     /// <summary>
@@ -40,7 +41,7 @@ internal static class Jobs
     }
     static string Zip(params string[] entries)
     {
-        string file = Path.GetTempFileName(); File.Delete(file);
+        string file = Path.Combine(data, Guid.NewGuid().ToString("N") + ".zip");
         using (ZipArchive archive = ZipFile.Open(file, ZipArchiveMode.Create)) foreach (string entry in entries) archive.CreateEntry(entry);
         return file;
     }
@@ -84,9 +85,9 @@ internal static class Jobs
     static void Prepare()
     {
         string ready = Ready(); answer = DialogResult.No; Await("Prepare");
-        Assert(Status == ready && File.ReadAllText(device).Contains("owner=\n"), "sent after No");
+        Assert(Status == ready && !Owned, "sent after No");
         answer = DialogResult.Yes; Await("Prepare");
-        Assert(Status == T("t35") && File.ReadAllText(device).Contains("owner=com.callelix.app/.AdminReceiver"), "owner not set: " + Status);
+        Assert(Status == T("t35") && Owned, "owner not set: " + Status);
         Tablet("accounts=1"); Await("Check"); Await("Prepare");
         Assert(Status == T("t6"), "accounts not explained: " + Status);
     }
@@ -107,8 +108,8 @@ internal static class Jobs
     [STAThread] static int Main(string[] args)
     {
         // The language file and the extractions go to a temporary folder, not the user's home.
-        zip = Path.GetFullPath(args[0]); string data = Path.Combine(Path.GetTempPath(), "kiosiva-tests-" + Guid.NewGuid().ToString("N"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        zip = Path.GetFullPath(args[0]); data = Path.Combine(Path.GetTempPath(), "kiosiva-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(data); Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
         // Answers every message box that opens: Yes or No for the confirmation, and closes the others.
         var timer = new System.Windows.Forms.Timer() { Interval = 100 };
         timer.Tick += delegate { foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) if (form.GetType().Name == "MessageBoxForm") form.DialogResult = answer; };
