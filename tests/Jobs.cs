@@ -94,9 +94,10 @@ internal static class Jobs
 
     static void Closing()
     {
-        typeof(Assistant).GetField("busy", Hidden).SetValue(window, true); window.Close();
+        MethodInfo busy = typeof(Assistant).GetMethod("Busy", Hidden);
+        busy.Invoke(window, new object[] { true }); window.Close();
         Assert(!window.IsDisposed && window.Visible, "closed while busy");
-        typeof(Assistant).GetField("busy", Hidden).SetValue(window, false); window.Close();
+        busy.Invoke(window, new object[] { false }); window.Close();
     }
 
     static void Test(string name, Action job)
