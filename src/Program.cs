@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -182,7 +181,7 @@ internal class Assistant : Form
             // A non-zero exit, unparsable output and an SDK below 28 are all reported with the
             // same message.
             if (sdk.Code != 0 || !int.TryParse(sdk.Text.Trim(), out value) || value < 28) throw new Exception(Localizer.Translate("t25"));
-            Result app = await Run("-s " + connected + " shell pm path com.callelix.app"); if (app.Code != 0 || !app.Text.Contains("package:")) throw new Exception(Localizer.Translate("t26"));
+            Result app = await Run("-s " + connected + " shell pm path " + Policy.Package); if (app.Code != 0 || !app.Text.Contains("package:")) throw new Exception(Localizer.Translate("t26"));
             Result model = await Run("-s " + connected + " shell getprop ro.product.model"); this.model = model.Code == 0 ? model.Text.Trim() : "Android";
             Result owner = await Run("-s " + connected + " shell dumpsys device_policy");
             // Returning here leaves the serial empty, which keeps Prepare disabled for a device
@@ -204,7 +203,7 @@ internal class Assistant : Form
             // The device list is queried again so that ownership is only granted to the device
             // that was checked and confirmed.
             string current = await Connected(); if (current != connected) throw new Exception(Localizer.Translate("t33"));
-            Result result = await Run("-s " + connected + " shell dpm set-device-owner com.callelix.app/.AdminReceiver");
+            Result result = await Run("-s " + connected + " shell dpm set-device-owner " + Policy.Component);
             details.Text = result.Text;
             if (Policy.SetupSucceeded(result.Code, result.Text)) Complete();
             else { Result owner = await Run("-s " + connected + " shell dumpsys device_policy"); if (owner.Code == 0 && Policy.Owned(owner.Text)) Complete(); else { status.Text = Policy.Explain(result.Text); MessageBox.Show(this, status.Text, Localizer.Translate("t34"), MessageBoxButtons.OK, MessageBoxIcon.Warning); } }
