@@ -57,10 +57,11 @@ internal static class Jobs
 
     static void Language()
     {
-        string before = window.Text; int other = (Localizer.Index + 1) % 5;
+        string[] codes = (string[])typeof(Localizer).GetField("Codes", Hidden).GetValue(null);
+        string before = window.Text; int other = (Localizer.Index + 1) % codes.Length;
         Field<ComboBox>("language").SelectedIndex = other;
         string saved = File.ReadAllText((string)typeof(Localizer).GetProperty("SettingsPath", Hidden).GetValue(null));
-        Assert(saved == ((string[])typeof(Localizer).GetField("Codes", Hidden).GetValue(null))[other], "choice not saved");
+        Assert(saved == codes[other], "choice not saved");
         Assert(window.Text == T("t9") && window.Text != before && Field<ComboBox>("language").SelectedIndex == other, "window not rebuilt in the new language");
     }
 
